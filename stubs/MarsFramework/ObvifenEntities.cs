@@ -1,0 +1,241 @@
+// Stand-in for the MMS host's entity library (Obvifen.MMS.Entities.*): the request, result, participant and
+// monitoring types the points-bank plug-in reads and fills. Only the members the plug-in uses.
+using System;
+using System.Collections.ObjectModel;
+using Obvifen.MMS.Entities.Participant;
+using Obvifen.MMS.Entities.Performance.Interfaces;
+
+namespace Obvifen.MMS.Entities
+{
+    public class ServiceStatus
+    {
+        public int StatusCode { get; set; }
+        public string StatusMessage { get; set; }
+        public Collection<string> DetailedMessage { get; set; }
+        public string DisplayMessage { get; set; }
+    }
+}
+
+namespace Obvifen.MMS.Entities.Core
+{
+    public class ApplicationData
+    {
+    }
+}
+
+namespace Obvifen.MMS.Entities.Performance
+{
+    public enum Mode { In, Out, Error }
+
+    public enum Severity { Critical, Informational }
+
+    public class MMSEvent : IEvent
+    {
+        public string ClientName { get; set; }
+        public string TransactionID { get; set; }
+        public MMSEvent ParentEvent { get; set; }
+        public Guid EventID { get; set; }
+        public int ServiceID { get; set; }
+        public DateTime StartDateTime { get; set; }
+        public DateTime EndDateTime { get; set; }
+        public Mode Mode { get; set; }
+    }
+}
+
+namespace Obvifen.MMS.Entities.Performance.Interfaces
+{
+    using Obvifen.MMS.Entities.Performance;
+
+    public interface IEvent
+    {
+        string ClientName { get; set; }
+        string TransactionID { get; set; }
+        MMSEvent ParentEvent { get; set; }
+        Guid EventID { get; set; }
+        int ServiceID { get; set; }
+        DateTime StartDateTime { get; set; }
+        DateTime EndDateTime { get; set; }
+        Mode Mode { get; set; }
+    }
+}
+
+namespace Obvifen.MMS.Entities.Participant
+{
+    public enum PhoneType { Work, Home, Mobile, Fax }
+
+    public class AccountParm
+    {
+        public string parmName { get; set; }
+        public string parmValue { get; set; }
+    }
+
+    public class ParticipantIdentity
+    {
+        public string accountIdentifier { get; set; }
+        public string accountPassword { get; set; }
+        public Collection<AccountParm> accountParms { get; set; }
+    }
+
+    public class ParticipantPointBalance
+    {
+        public string pointBalance { get; set; }
+    }
+
+    public class ContactName
+    {
+        public string firstName { get; set; }
+        public string lastName { get; set; }
+    }
+
+    public class ContactNumber
+    {
+        public string phoneNumber { get; set; }
+        public PhoneType phoneType { get; set; }
+    }
+
+    public class Address
+    {
+        public string addressLine1 { get; set; }
+        public string addressLine2 { get; set; }
+        public string city { get; set; }
+        public string countryCode { get; set; }
+        public string stateProvince { get; set; }
+        public string postalCode { get; set; }
+    }
+
+    public class ParticipantDemographics
+    {
+        public ContactName contactName { get; set; }
+        public string emailAddress { get; set; }
+        public Collection<ContactNumber> contactNumbers { get; set; }
+        public Collection<Address> addresses { get; set; }
+    }
+
+    public class IndividualInformation
+    {
+        public ParticipantDemographics contactInformation { get; set; }
+    }
+
+    public class Participant
+    {
+        public ParticipantIdentity participantIdentity { get; set; }
+        public ParticipantPointBalance pointBalance { get; set; }
+        public IndividualInformation contactInformation { get; set; }
+    }
+}
+
+namespace Obvifen.MMS.Entities.PointsBank
+{
+    using Participant = Obvifen.MMS.Entities.Participant.Participant;
+
+    public class TransactionInformation
+    {
+        public string transactionReferenceCode { get; set; }
+    }
+
+    public class AccountInfoSearchResult
+    {
+        public Participant participant { get; set; }
+        public ServiceStatus status { get; set; }
+    }
+
+    public class DemographicsSearchResult
+    {
+        public Participant participant { get; set; }
+        public ServiceStatus status { get; set; }
+    }
+
+    public class PointBalanceSearchResult
+    {
+        public Participant participant { get; set; }
+        public ServiceStatus status { get; set; }
+    }
+
+    public class RedeemPointsSearchResult
+    {
+        public ServiceStatus status { get; set; }
+        public TransactionInformation transactionInformation { get; set; }
+    }
+
+    public class CancelPointsSearchResult
+    {
+        public ServiceStatus status { get; set; }
+        public TransactionInformation transactionInformation { get; set; }
+    }
+
+    public class ReturnPointsSearchResult
+    {
+        public ServiceStatus status { get; set; }
+        public TransactionInformation transactionInformation { get; set; }
+    }
+
+    public class ReversePointsSearchResult { public ServiceStatus status { get; set; } }
+    public class IssuePointsSearchResult { public ServiceStatus status { get; set; } }
+    public class TransactionSearchResult { public ServiceStatus status { get; set; } }
+    public class HoldPointsSearchResult { public ServiceStatus status { get; set; } }
+    public class ServiceStausSearchResult { public ServiceStatus status { get; set; } }
+    public class AccountBalancesSearchResult { public ServiceStatus status { get; set; } }
+    public class TransactionExtendedSearchResult { public ServiceStatus status { get; set; } }
+    public class AccountBalancesByDescriptionSearchResult { public ServiceStatus status { get; set; } }
+
+    public class RedemptionInformation
+    {
+        public string invoiceId { get; set; }
+        public int pointAmount { get; set; }
+    }
+
+    public class OrderInformation
+    {
+        public string currentOrderId { get; set; }
+    }
+
+    public class RedemptionDetails
+    {
+        public RedemptionInformation redemptionInformation { get; set; }
+        public OrderInformation orderInformation { get; set; }
+    }
+
+    public class RedeemPointsSearchOptions
+    {
+        public ParticipantIdentity participantIdentity { get; set; }
+        public RedemptionDetails redemptionDetails { get; set; }
+    }
+
+    public class ReturnInformation
+    {
+        public string originalTransactionReferenceCode { get; set; }
+        public string invoiceId { get; set; }
+    }
+
+    public class CancelDetails
+    {
+        public ReturnInformation cancelInformation { get; set; }
+        public OrderInformation cancelOrderInformation { get; set; }
+    }
+
+    public class CancelPointsSearchOptions
+    {
+        public ParticipantIdentity participantIdentity { get; set; }
+        public CancelDetails cancelDetails { get; set; }
+    }
+
+    public class ReturnDetails
+    {
+        public ReturnInformation returnInformation { get; set; }
+        public OrderInformation returnOrderInformation { get; set; }
+    }
+
+    public class ReturnPointsSearchOptions
+    {
+        public ParticipantIdentity participantIdentity { get; set; }
+        public ReturnDetails returnDetails { get; set; }
+    }
+
+    public class ReversePointsSearchOptions { }
+    public class IssuePointsSearchOptions { }
+    public class TransactionSearchOptions { }
+    public class HoldPointsSearchOptions { }
+    public class ServiceStatusCheckSearchOptions { }
+    public class TransactionExtendedSearchOptions { }
+    public class AccountBalancesByDescriptionSearchOptions { }
+}
