@@ -1,6 +1,6 @@
 // Replacement for the IxdeDex loyalty API, written from the calls IxdeDexPointBankService makes: SAML exchange,
 // refresh token, member details, redeem and return. Members come from members.json; balances, tokens and orders
-// live in memory. Errors answer as {"errors":[{"code","fieldName","message"}]}.
+// live in memory, served one request at a time. Errors answer as {"errors":[{"code","fieldName","message"}]}.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -161,10 +161,7 @@ namespace IxdeDexServer
                 throw new ApiError(HttpStatusCode.BadRequest, "1400", "assertion", "The SAML assertion is not valid");
             }
             string refreshToken = NewToken();
-            lock (refreshTokens)
-            {
-                refreshTokens[refreshToken] = accountNumber;
-            }
+            refreshTokens[refreshToken] = accountNumber;
             return IssueAccessToken(accountNumber, refreshToken);
         }
 
@@ -173,12 +170,9 @@ namespace IxdeDexServer
             CheckClient(request);
             string refreshToken, accountNumber;
             form.TryGetValue("refreshToken", out refreshToken);
-            lock (refreshTokens)
+            if (refreshToken == null || !refreshTokens.TryGetValue(refreshToken, out accountNumber))
             {
-                if (refreshToken == null || !refreshTokens.TryGetValue(refreshToken, out accountNumber))
-                {
-                    throw new ApiError(HttpStatusCode.BadRequest, "1400", "refreshToken", "Unknown refresh token");
-                }
+                throw new ApiError(HttpStatusCode.BadRequest, "1400", "refreshToken", "Unknown refresh token");
             }
             return IssueAccessToken(accountNumber, refreshToken);
         }
@@ -186,10 +180,7 @@ namespace IxdeDexServer
         private object IssueAccessToken(string accountNumber, string refreshToken)
         {
             string accessToken = NewToken();
-            lock (accessTokens)
-            {
-                accessTokens[accessToken] = new Token { AccountNumber = accountNumber, Expires = DateTime.UtcNow + tokenLifetime };
-            }
+            accessTokens[accessToken] = new Token { AccountNumber = accountNumber, Expires = DateTime.UtcNow + tokenLifetime };
             return new Dictionary<string, object>
             {
                 { "tokenType", "Bearer" },
@@ -224,12 +215,9 @@ namespace IxdeDexServer
         {
             string header = request.Headers["Authorization"] ?? "";
             Token token = null;
-            lock (accessTokens)
+            if (header.StartsWith("Bearer "))
             {
-                if (header.StartsWith("Bearer "))
-                {
-                    accessTokens.TryGetValue(header.Substring(7), out token);
-                }
+                accessTokens.TryGetValue(header.Substring(7), out token);
             }
             if (token == null || token.Expires < DateTime.UtcNow || token.AccountNumber != accountNumber)
             {
@@ -253,18 +241,14 @@ namespace IxdeDexServer
             Dictionary<string, object> redemption = (Dictionary<string, object>)body["redemption"];
             List<Dictionary<string, object>> items = ((IEnumerable)redemption["redemptionItems"]).Cast<Dictionary<string, object>>().ToList();
             int cost = items.Sum(i => int.Parse((string)i["itemCost"], CultureInfo.InvariantCulture));
-            string orderNumber;
-            lock (orders)
+            Dictionary<string, object> points = PointsBalance(member);
+            if (cost > Points(points, "pointsAvailable"))
             {
-                Dictionary<string, object> points = PointsBalance(member);
-                if (cost > Points(points, "pointsAvailable"))
-                {
-                    throw new ApiError(HttpStatusCode.BadRequest, "1020", "itemCost", "Redeem operation failed. Member does not have enough points to perform redeem request");
-                }
-                Move(points, cost);
-                orderNumber = (++lastOrderNumber).ToString(CultureInfo.InvariantCulture);
-                orders[orderNumber] = new Order { AccountNumber = (string)member["accountNumber"], Points = cost };
+                throw new ApiError(HttpStatusCode.BadRequest, "1020", "itemCost", "Redeem operation failed. Member does not have enough points to perform redeem request");
             }
+            Move(points, cost);
+            string orderNumber = (++lastOrderNumber).ToString(CultureInfo.InvariantCulture);
+            orders[orderNumber] = new Order { AccountNumber = (string)member["accountNumber"], Points = cost };
             return new Dictionary<string, object>
             {
                 { "accountNumber", member["accountNumber"] },
@@ -281,22 +265,18 @@ namespace IxdeDexServer
         private object Return(string originalOrderNumber, Dictionary<string, object> body)
         {
             string accountNumber = body["accountNumber"] as string;
-            string refundNumber;
             Order order;
-            lock (orders)
+            if (!orders.TryGetValue(originalOrderNumber, out order) || (!string.IsNullOrEmpty(accountNumber) && accountNumber != order.AccountNumber))
             {
-                if (!orders.TryGetValue(originalOrderNumber, out order) || (!string.IsNullOrEmpty(accountNumber) && accountNumber != order.AccountNumber))
-                {
-                    throw new ApiError(HttpStatusCode.NotFound, "1030", "orderNumber", "Return operation failed. No redemption found with order number " + originalOrderNumber);
-                }
-                if (order.Returned)
-                {
-                    throw new ApiError(HttpStatusCode.BadRequest, "1031", "orderNumber", "Return operation failed. Order " + originalOrderNumber + " has already been returned");
-                }
-                Move(PointsBalance(FindMember(order.AccountNumber)), -order.Points);
-                order.Returned = true;
-                refundNumber = (++lastOrderNumber).ToString(CultureInfo.InvariantCulture);
+                throw new ApiError(HttpStatusCode.NotFound, "1030", "orderNumber", "Return operation failed. No redemption found with order number " + originalOrderNumber);
             }
+            if (order.Returned)
+            {
+                throw new ApiError(HttpStatusCode.BadRequest, "1031", "orderNumber", "Return operation failed. Order " + originalOrderNumber + " has already been returned");
+            }
+            Move(PointsBalance(FindMember(order.AccountNumber)), -order.Points);
+            order.Returned = true;
+            string refundNumber = (++lastOrderNumber).ToString(CultureInfo.InvariantCulture);
             return new Dictionary<string, object>
             {
                 { "accountNumber", order.AccountNumber },

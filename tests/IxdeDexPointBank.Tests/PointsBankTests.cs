@@ -66,8 +66,7 @@ namespace IxdeDexPointBank.Tests
         /// <summary>The account number and access::refresh tokens that AccountInfo hands back for later calls.</summary>
         private ParticipantIdentity SignIn(string accountNumber)
         {
-            ParticipantIdentity identity = pointsBank.AccountInfo(Data(Saml(accountNumber))).participant.participantIdentity;
-            return new ParticipantIdentity { accountIdentifier = identity.accountIdentifier, accountPassword = identity.accountPassword };
+            return pointsBank.AccountInfo(Data(Saml(accountNumber))).participant.participantIdentity;
         }
 
         private RedeemPointsSearchResult Redeem(ParticipantIdentity identity, int points)
