@@ -16,12 +16,12 @@ namespace MarsFramework
     public static class ErrorFields
     {
         public const string SUCCESS = "0|Success|Success";
-        public const string PARTICIPANT_ERROR = "101|{ExternalServiceCallName} participant error {ErrorCode}: {ErrorDescription}|Participant Error";
-        public const string INVALID_REQUEST = "102|{ExternalServiceCallName} rejected the request {ErrorCode}: {ErrorDescription}|Invalid Request";
-        public const string PAYMENT_POINTS_ERROR = "103|{ExternalServiceCallName} payment points error {ErrorCode}: {ErrorDescription}|Payment Points Error";
+        public const string PARTICIPANT_ERROR = "101|The participant could not be identified.|Participant Error";
+        public const string INVALID_REQUEST = "102|The request is not valid.|Invalid Request";
+        public const string PAYMENT_POINTS_ERROR = "103|The points payment could not be made.|Payment Points Error";
         public const string PROCESS_FAILURE = "104|{ExternalServiceCallName} process failure {ErrorCode}: {ErrorDescription}|Process Failure";
-        public const string TIMEOUT = "105|{ExternalServiceCallName} timed out|Timeout";
-        public const string SUBSYTEM_EXCEPTION = "106|{ExternalServiceCallName} could not be reached or failed|Subsystem Exception";
+        public const string TIMEOUT = "105|The points provider did not answer in time.|Timeout";
+        public const string SUBSYTEM_EXCEPTION = "106|The points provider could not be reached or failed.|Subsystem Exception";
         public const string UNKNOWN_ERROR = "107|Unknown error|Unknown Error";
         public const string NOT_IMPLEMENTED = "108|Operation not implemented by this points bank|Not Implemented";
     }
