@@ -1724,6 +1724,14 @@ namespace IxdeDex
                                         }
                                     }
                                 }
+                                else if (serviceCallStatus.StatusCode != GetStatusCodeFromErrorMessage(ErrorFields.SUCCESS))
+                                {
+                                    result.status = serviceCallStatus;
+                                }
+                                else
+                                {
+                                    result.status = GetMarsStatusFromIxdeDexResponse(ixdeDexResponse.errors[0].code, ixdeDexResponse.errors[0].message);
+                                }
                             }
                             else
                             {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using IxdeDex;
 using IxdeDexServer;
@@ -44,6 +45,25 @@ namespace IxdeDexPointBank.Tests
         {
             server = new ReplacementServer(Port, TimeSpan.FromMinutes(5), dataFile);
             server.Start();
+        }
+
+        /// <summary>In place of the server: a provider that answers the next request as given, then cannot be reached.</summary>
+        private void AnswerOnceThenStop(int statusCode, string body)
+        {
+            server.Dispose();
+            HttpListener provider = new HttpListener();
+            provider.Prefixes.Add("http://127.0.0.1:" + Port + "/");
+            provider.Start();
+            provider.BeginGetContext(request =>
+            {
+                HttpListenerResponse response = provider.EndGetContext(request).Response;
+                byte[] bytes = Encoding.UTF8.GetBytes(body);
+                response.StatusCode = statusCode;
+                response.KeepAlive = false;
+                response.OutputStream.Write(bytes, 0, bytes.Length);
+                response.Close();
+                provider.Close();
+            }, null);
         }
 
         private static ImplementationDataObject Data(object methodData)
@@ -219,6 +239,10 @@ namespace IxdeDexPointBank.Tests
             identity.accountPassword = "not-a-token::not-a-refresh-token";
             AssertStatus(ErrorFields.INVALID_REQUEST, Redeem(identity, 100).status, "Unknown refresh token");
             Assert.Equal("24900", Balance("100200300"));
+
+            identity.accountPassword = "not-a-token::" + refreshToken;
+            AnswerOnceThenStop(401, "{\"errors\":[{\"code\":\"1400\",\"fieldName\":\"authorization\",\"message\":\"Invalid Authorization\"}]}");
+            AssertStatus(ErrorFields.SUBSYTEM_EXCEPTION, Redeem(identity, 100).status);
         }
 
         [Fact]
