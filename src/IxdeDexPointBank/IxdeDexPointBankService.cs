@@ -891,7 +891,7 @@ namespace IxdeDex
                     ixdeDexResponse = new AccountInfoResponse();
                     ixdeDexResponse.memberDetails = serializer.Deserialize<MemberDetails>(json.ToString());
                 }
-                else if (json != null)
+                else if (!string.IsNullOrEmpty(json))
                 {
                     ixdeDexResponse = serializer.Deserialize<AccountInfoResponse>(json.ToString());
                 }
@@ -1241,7 +1241,7 @@ namespace IxdeDex
                     ixdeDexResponse = new AccountInfoResponse();
                     ixdeDexResponse.memberDetails = serializer.Deserialize<MemberDetails>(json.ToString());
                 }
-                else if (json != null)
+                else if (!string.IsNullOrEmpty(json))
                 {
                     ixdeDexResponse = serializer.Deserialize<AccountInfoResponse>(json.ToString());
                 }
@@ -1489,7 +1489,7 @@ namespace IxdeDex
                     ixdeDexResponse = new AccountInfoResponse();
                     ixdeDexResponse.memberDetails = serializer.Deserialize<MemberDetails>(json.ToString());
                 }
-                else if (json != null)
+                else if (!string.IsNullOrEmpty(json))
                 {
                     ixdeDexResponse = serializer.Deserialize<AccountInfoResponse>(json.ToString());
                 }
@@ -1798,7 +1798,7 @@ namespace IxdeDex
                 {
                     ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.RedeemPointsResponse>(json.ToString());
                 }
-                else if (json != null)
+                else if (!string.IsNullOrEmpty(json))
                 {
                     ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.RedeemPointsResponse>(json.ToString());
                 }
@@ -2046,7 +2046,7 @@ namespace IxdeDex
                 {
                     ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.ReturnPointsResponse>(json.ToString());
                 }
-                else if (json != null)
+                else if (!string.IsNullOrEmpty(json))
                 {
                     ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.ReturnPointsResponse>(json.ToString());
                 }
@@ -2292,7 +2292,7 @@ namespace IxdeDex
                 {
                     ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.ReturnPointsResponse>(json.ToString());
                 }
-                else if (json != null)
+                else if (!string.IsNullOrEmpty(json))
                 {
                     ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.ReturnPointsResponse>(json.ToString());
                 }
@@ -2437,7 +2437,7 @@ namespace IxdeDex
                 {
                     ixdeDexResponse = serializer.Deserialize<SAMLExchangeResponse>(json.ToString());
                 }
-                else if (json != null)
+                else if (!string.IsNullOrEmpty(json))
                 {
                     ixdeDexResponse = serializer.Deserialize<SAMLExchangeResponse>(json.ToString());
                 }
@@ -2509,7 +2509,7 @@ namespace IxdeDex
                 {
                     ixdeDexResponse = serializer.Deserialize<SAMLExchangeResponse>(json.ToString());
                 }
-                else if (json != null)
+                else if (!string.IsNullOrEmpty(json))
                 {
                     ixdeDexResponse = serializer.Deserialize<SAMLExchangeResponse>(json.ToString());
                 }

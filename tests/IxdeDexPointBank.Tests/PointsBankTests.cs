@@ -288,6 +288,9 @@ namespace IxdeDexPointBank.Tests
             AssertStatus(ErrorFields.SUBSYTEM_EXCEPTION, pointsBank.PointBalance(Data(Saml("100200300"))).status);
             AssertStatus(ErrorFields.SUBSYTEM_EXCEPTION, Redeem(identity, 10).status);
             AssertStatus(ErrorFields.SUBSYTEM_EXCEPTION, Return("100200300", "700001").status);
+
+            AnswerOnceThenStop(503, "");
+            AssertStatus(ErrorFields.SUBSYTEM_EXCEPTION, Return("100200300", "700001").status, "Service Unavailable");
         }
     }
 }
