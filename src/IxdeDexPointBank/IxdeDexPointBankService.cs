@@ -841,6 +841,10 @@ namespace IxdeDex
 
                             result.status = PopulateStatus(ErrorFields.SUCCESS, new ParamList(), true);
                         }
+                        else
+                        {
+                            result.status = PopulateStatus(ErrorFields.SUBSYTEM_EXCEPTION, new ParamList(), true);
+                        }
                     }
                 }
                 else
@@ -1070,7 +1074,7 @@ namespace IxdeDex
                         {
                             result.status = GetMarsStatusFromIxdeDexResponse(ixdeDexResponse.errors[0].code, ixdeDexResponse.errors[0].message);
                         }
-                        else
+                        else if (ixdeDexResponse.memberDetails != null)
                         {
                             result.participant = new Participant();
                             result.participant.participantIdentity = new ParticipantIdentity();
@@ -1190,6 +1194,10 @@ namespace IxdeDex
                             }
 
                             result.status = PopulateStatus(ErrorFields.SUCCESS, new ParamList(), true);
+                        }
+                        else
+                        {
+                            result.status = PopulateStatus(ErrorFields.SUBSYTEM_EXCEPTION, new ParamList(), true);
                         }
                     }
                 }
@@ -1417,7 +1425,7 @@ namespace IxdeDex
                         {
                             result.status = GetMarsStatusFromIxdeDexResponse(ixdeDexResponse.errors[0].code, ixdeDexResponse.errors[0].message);
                         }
-                        else
+                        else if (ixdeDexResponse.memberDetails != null)
                         {
                             result.participant = new Participant();
                             result.participant.participantIdentity = new ParticipantIdentity();
@@ -1438,6 +1446,10 @@ namespace IxdeDex
                             }
 
                             result.status = PopulateStatus(ErrorFields.SUCCESS, new ParamList(), true);
+                        }
+                        else
+                        {
+                            result.status = PopulateStatus(ErrorFields.SUBSYTEM_EXCEPTION, new ParamList(), true);
                         }
                     }
                 }
