@@ -2684,7 +2684,7 @@ namespace IxdeDex
                             {
                                 keyValuePair = key.Split(new char[1] { '|' });
 
-                                if (keyValuePair != null && keyValuePair.Length > 1)
+                                if (keyValuePair != null && keyValuePair.Length > 2)
                                 {
                                     keyName = keyValuePair[0].ToString();
                                     keyValue = keyValuePair[1].ToString();
