@@ -1135,7 +1135,7 @@ namespace IxdeDex
                                     result.participant.contactInformation.contactInformation.contactNumbers.Add(homePhone);
                                 }
 
-                                IEnumerable<string> mobilePhoneNumber = ixdeDexResponse.memberDetails.phoneNumbers.Where(p => p.typeCode != null && p.typeCode.ToUpper() == "OTHER").Select(p => p.phoneNumber);
+                                IEnumerable<string> mobilePhoneNumber = ixdeDexResponse.memberDetails.phoneNumbers.Where(p => p.typeCode != null && p.typeCode.ToUpper() == "MOBILE").Select(p => p.phoneNumber);
 
                                 if (mobilePhoneNumber != null && mobilePhoneNumber.Count() > 0)
                                 {

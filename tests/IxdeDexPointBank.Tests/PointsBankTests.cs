@@ -165,7 +165,7 @@ namespace IxdeDexPointBank.Tests
             ParticipantDemographics contact = result.participant.contactInformation.contactInformation;
             Assert.Equal("Dana Whitfield", contact.contactName.firstName + " " + contact.contactName.lastName);
             Assert.Equal("dana@home.example", contact.emailAddress);
-            Assert.Equal(new[] { "Work 4045550101", "Home 4045550102", "Mobile 4045550105", "Fax 4045550104" }, contact.contactNumbers.Select(n => n.phoneType + " " + n.phoneNumber));
+            Assert.Equal(new[] { "Work 4045550101", "Home 4045550102", "Mobile 4045550103", "Fax 4045550104" }, contact.contactNumbers.Select(n => n.phoneType + " " + n.phoneNumber));
             Assert.Equal("Decatur", contact.addresses.Single().city);
         }
 
