@@ -893,11 +893,11 @@ namespace IxdeDex
                 if (response.IsSuccessStatusCode)
                 {
                     ixdeDexResponse = new AccountInfoResponse();
-                    ixdeDexResponse.memberDetails = serializer.Deserialize<MemberDetails>(json.ToString());
+                    ixdeDexResponse.memberDetails = serializer.Deserialize<MemberDetails>(json);
                 }
                 else if (!string.IsNullOrEmpty(json))
                 {
-                    ixdeDexResponse = serializer.Deserialize<AccountInfoResponse>(json.ToString());
+                    ixdeDexResponse = serializer.Deserialize<AccountInfoResponse>(json);
                 }
                 else
                 {
@@ -1247,11 +1247,11 @@ namespace IxdeDex
                 if (response.IsSuccessStatusCode)
                 {
                     ixdeDexResponse = new AccountInfoResponse();
-                    ixdeDexResponse.memberDetails = serializer.Deserialize<MemberDetails>(json.ToString());
+                    ixdeDexResponse.memberDetails = serializer.Deserialize<MemberDetails>(json);
                 }
                 else if (!string.IsNullOrEmpty(json))
                 {
-                    ixdeDexResponse = serializer.Deserialize<AccountInfoResponse>(json.ToString());
+                    ixdeDexResponse = serializer.Deserialize<AccountInfoResponse>(json);
                 }
                 else
                 {
@@ -1499,11 +1499,11 @@ namespace IxdeDex
                 if (response.IsSuccessStatusCode)
                 {
                     ixdeDexResponse = new AccountInfoResponse();
-                    ixdeDexResponse.memberDetails = serializer.Deserialize<MemberDetails>(json.ToString());
+                    ixdeDexResponse.memberDetails = serializer.Deserialize<MemberDetails>(json);
                 }
                 else if (!string.IsNullOrEmpty(json))
                 {
-                    ixdeDexResponse = serializer.Deserialize<AccountInfoResponse>(json.ToString());
+                    ixdeDexResponse = serializer.Deserialize<AccountInfoResponse>(json);
                 }
                 else
                 {
@@ -1808,11 +1808,11 @@ namespace IxdeDex
 
                 if (response.IsSuccessStatusCode)
                 {
-                    ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.RedeemPointsResponse>(json.ToString());
+                    ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.RedeemPointsResponse>(json);
                 }
                 else if (!string.IsNullOrEmpty(json))
                 {
-                    ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.RedeemPointsResponse>(json.ToString());
+                    ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.RedeemPointsResponse>(json);
                 }
                 else
                 {
@@ -2056,11 +2056,11 @@ namespace IxdeDex
 
                 if (response.IsSuccessStatusCode)
                 {
-                    ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.ReturnPointsResponse>(json.ToString());
+                    ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.ReturnPointsResponse>(json);
                 }
                 else if (!string.IsNullOrEmpty(json))
                 {
-                    ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.ReturnPointsResponse>(json.ToString());
+                    ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.ReturnPointsResponse>(json);
                 }
                 else
                 {
@@ -2302,11 +2302,11 @@ namespace IxdeDex
 
                 if (response.IsSuccessStatusCode)
                 {
-                    ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.ReturnPointsResponse>(json.ToString());
+                    ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.ReturnPointsResponse>(json);
                 }
                 else if (!string.IsNullOrEmpty(json))
                 {
-                    ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.ReturnPointsResponse>(json.ToString());
+                    ixdeDexResponse = serializer.Deserialize<IxdeDex.ProviderObjects.ReturnPointsResponse>(json);
                 }
                 else
                 {
@@ -2447,11 +2447,11 @@ namespace IxdeDex
 
                 if (response.IsSuccessStatusCode)
                 {
-                    ixdeDexResponse = serializer.Deserialize<SAMLExchangeResponse>(json.ToString());
+                    ixdeDexResponse = serializer.Deserialize<SAMLExchangeResponse>(json);
                 }
                 else if (!string.IsNullOrEmpty(json))
                 {
-                    ixdeDexResponse = serializer.Deserialize<SAMLExchangeResponse>(json.ToString());
+                    ixdeDexResponse = serializer.Deserialize<SAMLExchangeResponse>(json);
                 }
                 else
                 {
@@ -2519,11 +2519,11 @@ namespace IxdeDex
 
                 if (response.IsSuccessStatusCode)
                 {
-                    ixdeDexResponse = serializer.Deserialize<SAMLExchangeResponse>(json.ToString());
+                    ixdeDexResponse = serializer.Deserialize<SAMLExchangeResponse>(json);
                 }
                 else if (!string.IsNullOrEmpty(json))
                 {
-                    ixdeDexResponse = serializer.Deserialize<SAMLExchangeResponse>(json.ToString());
+                    ixdeDexResponse = serializer.Deserialize<SAMLExchangeResponse>(json);
                 }
                 else
                 {
@@ -2686,10 +2686,10 @@ namespace IxdeDex
 
                                 if (keyValuePair != null && keyValuePair.Length > 2)
                                 {
-                                    keyName = keyValuePair[0].ToString();
-                                    keyValue = keyValuePair[1].ToString();
+                                    keyName = keyValuePair[0];
+                                    keyValue = keyValuePair[1];
 
-                                    if (int.TryParse(keyValuePair[2].ToString(), out unitDepth))
+                                    if (int.TryParse(keyValuePair[2], out unitDepth))
                                     {
                                         nsmgr.AddNamespace("a", keyName);
 
