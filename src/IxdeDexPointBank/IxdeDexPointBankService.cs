@@ -1793,17 +1793,13 @@ namespace IxdeDex
                 httpClient.DefaultRequestHeaders.Add("Partner-Program-Code", ConfigurationManager.AppSettings["PartnerProgramCode"]);
                 httpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + accessToken);
 
-                HttpRequestMessage httpRequest = new HttpRequestMessage();
-
                 StringContent content = new StringContent(
                     new JavaScriptSerializer().Serialize(ixdeDexRequest), Encoding.UTF8, "application/json"
                     );
 
-                httpRequest.Content = content;
-
                 resourceEndpointUri = string.Format(ConfigurationManager.AppSettings["RedeemUri"], searchOptions.participantIdentity.accountIdentifier);
 
-                HttpResponseMessage response = httpClient.PostAsync(resourceEndpointUri, httpRequest.Content).Result;
+                HttpResponseMessage response = httpClient.PostAsync(resourceEndpointUri, content).Result;
                 string json = response.Content.ReadAsStringAsync().Result;
 
                 if (response.IsSuccessStatusCode)
@@ -2041,17 +2037,13 @@ namespace IxdeDex
                 HttpClient httpClient = BuildHttpClient();
                 httpClient.DefaultRequestHeaders.Add("Partner-Program-Code", ConfigurationManager.AppSettings["PartnerProgramCode"]);
 
-                HttpRequestMessage httpRequest = new HttpRequestMessage();
-
                 StringContent content = new StringContent(
                     new JavaScriptSerializer().Serialize(ixdeDexRequest), Encoding.UTF8, "application/json"
                     );
 
-                httpRequest.Content = content;
-
                 resourceEndpointUri = string.Format(ConfigurationManager.AppSettings["ReturnUri"], searchOptions.cancelDetails.cancelInformation.originalTransactionReferenceCode);
 
-                HttpResponseMessage response = httpClient.PostAsync(resourceEndpointUri, httpRequest.Content).Result;
+                HttpResponseMessage response = httpClient.PostAsync(resourceEndpointUri, content).Result;
                 string json = response.Content.ReadAsStringAsync().Result;
 
                 if (response.IsSuccessStatusCode)
@@ -2287,17 +2279,13 @@ namespace IxdeDex
                 HttpClient httpClient = BuildHttpClient();
                 httpClient.DefaultRequestHeaders.Add("Partner-Program-Code", ConfigurationManager.AppSettings["PartnerProgramCode"]);
 
-                HttpRequestMessage httpRequest = new HttpRequestMessage();
-
                 StringContent content = new StringContent(
                     new JavaScriptSerializer().Serialize(ixdeDexRequest), Encoding.UTF8, "application/json"
                     );
 
-                httpRequest.Content = content;
-
                 resourceEndpointUri = string.Format(ConfigurationManager.AppSettings["ReturnUri"], searchOptions.returnDetails.returnInformation.originalTransactionReferenceCode);
 
-                HttpResponseMessage response = httpClient.PostAsync(resourceEndpointUri, httpRequest.Content).Result;
+                HttpResponseMessage response = httpClient.PostAsync(resourceEndpointUri, content).Result;
                 string json = response.Content.ReadAsStringAsync().Result;
 
                 if (response.IsSuccessStatusCode)
@@ -2429,8 +2417,6 @@ namespace IxdeDex
                 HttpClient httpClient = BuildHttpClient();
                 httpClient.DefaultRequestHeaders.Add("Authorization", "Basic " + GetAPIKey());
 
-                HttpRequestMessage httpRequest = new HttpRequestMessage();
-
                 var values = new Dictionary<string, string>
                 {
                     { "responseType", sAMLExchangeRequest.responseType },
@@ -2501,8 +2487,6 @@ namespace IxdeDex
 
                 HttpClient httpClient = BuildHttpClient();
                 httpClient.DefaultRequestHeaders.Add("Authorization", "Basic " + GetAPIKey());
-
-                HttpRequestMessage httpRequest = new HttpRequestMessage();
 
                 var values = new Dictionary<string, string>
                 {
