@@ -2335,17 +2335,17 @@ namespace IxdeDex
 
         private IxdeDex.ProviderObjects.SAMLExchangeRequest BuildSAMLExchangeRequest(ParticipantIdentity participantIdentity)
         {
-            IxdeDex.ProviderObjects.SAMLExchangeRequest sAMLExchangeRequest = null;
+            IxdeDex.ProviderObjects.SAMLExchangeRequest samlExchangeRequest = null;
 
             try
             {
-                sAMLExchangeRequest = new IxdeDex.ProviderObjects.SAMLExchangeRequest();
-                sAMLExchangeRequest.responseType = ConfigurationManager.AppSettings["ResponseType"];
-                sAMLExchangeRequest.grantType = ConfigurationManager.AppSettings["SamlExchangeGrantType"];
+                samlExchangeRequest = new IxdeDex.ProviderObjects.SAMLExchangeRequest();
+                samlExchangeRequest.responseType = ConfigurationManager.AppSettings["ResponseType"];
+                samlExchangeRequest.grantType = ConfigurationManager.AppSettings["SamlExchangeGrantType"];
 
                 if (participantIdentity != null)
                 {
-                    sAMLExchangeRequest.assertion = participantIdentity.accountPassword;
+                    samlExchangeRequest.assertion = participantIdentity.accountPassword;
                 }
             }
             catch
@@ -2353,7 +2353,7 @@ namespace IxdeDex
                 throw;
             }
 
-            return sAMLExchangeRequest;
+            return samlExchangeRequest;
         }
 
         private IxdeDex.ProviderObjects.RefreshTokenRequest BuildRefreshTokenRequest(ParticipantIdentity participantIdentity)
@@ -2402,7 +2402,7 @@ namespace IxdeDex
             }
         }
 
-        private SAMLExchangeResponse InvokeIxdeDexForSamlExchange(IxdeDex.ProviderObjects.SAMLExchangeRequest sAMLExchangeRequest, out ServiceStatus serviceCallStatus)
+        private SAMLExchangeResponse InvokeIxdeDexForSamlExchange(IxdeDex.ProviderObjects.SAMLExchangeRequest samlExchangeRequest, out ServiceStatus serviceCallStatus)
         {
             SAMLExchangeResponse ixdeDexResponse = null;
 
@@ -2411,7 +2411,7 @@ namespace IxdeDex
             try
             {
                 InitializeProviderEvent(marsEvent, "SamlExchange");
-                EventServiceHelper.MakeLogEntry("Sending SamlExchange Request to IxdeDex", providerEvent, AppDomain.CurrentDomain.FriendlyName, new IxdeDex.ProviderObjects.SAMLExchangeRequest { responseType = sAMLExchangeRequest.responseType, grantType = sAMLExchangeRequest.grantType }, Obvifen.MMS.Entities.Performance.Severity.Informational);
+                EventServiceHelper.MakeLogEntry("Sending SamlExchange Request to IxdeDex", providerEvent, AppDomain.CurrentDomain.FriendlyName, new IxdeDex.ProviderObjects.SAMLExchangeRequest { responseType = samlExchangeRequest.responseType, grantType = samlExchangeRequest.grantType }, Obvifen.MMS.Entities.Performance.Severity.Informational);
                 providerEvent.StartDateTime = DateTime.Now;
 
                 HttpClient httpClient = BuildHttpClient();
@@ -2419,9 +2419,9 @@ namespace IxdeDex
 
                 var values = new Dictionary<string, string>
                 {
-                    { "responseType", sAMLExchangeRequest.responseType },
-                    { "assertion", sAMLExchangeRequest.assertion },
-                    { "grantType", sAMLExchangeRequest.grantType }
+                    { "responseType", samlExchangeRequest.responseType },
+                    { "assertion", samlExchangeRequest.assertion },
+                    { "grantType", samlExchangeRequest.grantType }
                 };
 
                 var content = new FormUrlEncodedContent(values);
@@ -2604,13 +2604,13 @@ namespace IxdeDex
 
         private string GetAccountIdentifier(string accountPassword)
         {
-            string sAMLAssertion = "";
+            string samlAssertion = "";
             string accountIdentifer = "";
 
             try
             {
-                sAMLAssertion = Encoding.UTF8.GetString(System.Convert.FromBase64String(accountPassword));
-                accountIdentifer = GetAccountIdentifierFromSAMLAssertion(sAMLAssertion);
+                samlAssertion = Encoding.UTF8.GetString(System.Convert.FromBase64String(accountPassword));
+                accountIdentifer = GetAccountIdentifierFromSAMLAssertion(samlAssertion);
             }
             catch
             {
@@ -2620,7 +2620,7 @@ namespace IxdeDex
             return accountIdentifer;
         }
 
-        private string GetAccountIdentifierFromSAMLAssertion(string sAMLAssertion)
+        private string GetAccountIdentifierFromSAMLAssertion(string samlAssertion)
         {
             string accountIDXPath = string.Empty;
             string[] allKeys = null;
@@ -2635,18 +2635,18 @@ namespace IxdeDex
 
             try
             {
-                if (!string.IsNullOrWhiteSpace(sAMLAssertion))
+                if (!string.IsNullOrWhiteSpace(samlAssertion))
                 {
                     try
                     {
-                        root = XElement.Parse(sAMLAssertion);
+                        root = XElement.Parse(samlAssertion);
                     }
                     catch (Exception)
                     {
-                        return sAMLAssertion;
+                        return samlAssertion;
                     }
 
-                    XmlReader reader = XmlReader.Create(new StringReader(sAMLAssertion));
+                    XmlReader reader = XmlReader.Create(new StringReader(samlAssertion));
 
                     if (ConfigurationManager.AppSettings["AccountIDXPath"] != null)
                     {
