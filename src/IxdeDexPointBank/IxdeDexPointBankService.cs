@@ -876,12 +876,12 @@ namespace IxdeDex
                 HttpClient httpClient = BuildHttpClient();
                 httpClient.DefaultRequestHeaders.Add("Partner-Program-Code", ConfigurationManager.AppSettings["PartnerProgramCode"]);
                 httpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + accessToken);
-                var t = typeof(HttpRequestHeaders).GetField("invalidHeaders", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic) // .NET
+                var invalidHeadersField = typeof(HttpRequestHeaders).GetField("invalidHeaders", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic) // .NET
                     ?? typeof(HttpRequestHeaders).GetField("s_invalidHeaders", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
                     ; // .NET Core
 
-                if (t != null)
-                    ((HashSet<string>)t.GetValue(null)).Remove("Content-Type");
+                if (invalidHeadersField != null)
+                    ((HashSet<string>)invalidHeadersField.GetValue(null)).Remove("Content-Type");
 
                 httpClient.DefaultRequestHeaders.TryAddWithoutValidation("Content-Type", "application/json");
 
@@ -1230,12 +1230,12 @@ namespace IxdeDex
                 HttpClient httpClient = BuildHttpClient();
                 httpClient.DefaultRequestHeaders.Add("Partner-Program-Code", ConfigurationManager.AppSettings["PartnerProgramCode"]);
                 httpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + accessToken);
-                var t = typeof(HttpRequestHeaders).GetField("invalidHeaders", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic) // .NET
+                var invalidHeadersField = typeof(HttpRequestHeaders).GetField("invalidHeaders", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic) // .NET
                     ?? typeof(HttpRequestHeaders).GetField("s_invalidHeaders", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
                     ; // .NET Core
 
-                if (t != null)
-                    ((HashSet<string>)t.GetValue(null)).Remove("Content-Type");
+                if (invalidHeadersField != null)
+                    ((HashSet<string>)invalidHeadersField.GetValue(null)).Remove("Content-Type");
 
                 httpClient.DefaultRequestHeaders.TryAddWithoutValidation("Content-Type", "application/json");
 
@@ -1482,12 +1482,12 @@ namespace IxdeDex
                 HttpClient httpClient = BuildHttpClient();
                 httpClient.DefaultRequestHeaders.Add("Partner-Program-Code", ConfigurationManager.AppSettings["PartnerProgramCode"]);
                 httpClient.DefaultRequestHeaders.Add("Authorization", "Bearer " + accessToken);
-                var t = typeof(HttpRequestHeaders).GetField("invalidHeaders", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic) // .NET
+                var invalidHeadersField = typeof(HttpRequestHeaders).GetField("invalidHeaders", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic) // .NET
                     ?? typeof(HttpRequestHeaders).GetField("s_invalidHeaders", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
                     ; // .NET Core
 
-                if (t != null)
-                    ((HashSet<string>)t.GetValue(null)).Remove("Content-Type");
+                if (invalidHeadersField != null)
+                    ((HashSet<string>)invalidHeadersField.GetValue(null)).Remove("Content-Type");
 
                 httpClient.DefaultRequestHeaders.TryAddWithoutValidation("Content-Type", "application/json");
 
